@@ -328,8 +328,9 @@ namespace ElnoDor {
 
         private static void CreateShortcut(string shortcutPath, string targetPath, string workDir, string iconPath, string arguments = "") {
             // WScript.Shell is reached by COM late binding, so its members are resolved only at
-            // run time.
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            // run time. Where a WScript assembly is reachable (Mono, which has no COM), its
+            // WScript.Shell stand-in is used instead; on Windows there is none and COM is used.
+            Type shellType = Type.GetType("WScript.Shell, WScript") ?? Type.GetTypeFromProgID("WScript.Shell");
             dynamic shell = Activator.CreateInstance(shellType);
             dynamic shortcut = shell.CreateShortcut(shortcutPath);
             shortcut.TargetPath = targetPath;
