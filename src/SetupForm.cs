@@ -108,7 +108,7 @@ namespace ElnoDor {
 
             // Description
             Label descLabel = new Label {
-                Text = "OEM ROM Ports, OrangeFox Recoveries & Fenrir Bootloader Suite.\nInstalls cleanly for your user account (no administrator prompt needed).",
+                Text = "OEM ROM Ports, OrangeFox Recoveries && Fenrir Bootloader Suite.\nInstalls cleanly for your user account (no administrator prompt needed).",
                 ForeColor = Color.FromArgb(147, 173, 214),
                 Location = new Point(28, 90),
                 Size = new Size(464, 42)
