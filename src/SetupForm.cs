@@ -392,12 +392,12 @@ namespace ElnoDor {
                 // the quoted argument, so the path text is never spliced into the command line
                 // itself.
                 psi.EnvironmentVariables["SETUP_TARGET_DIR"] = installDir;
-                // The cmd process is not waited for, so this process can exit and release
-                // Uninstall.exe before rmdir runs.
-                Process.Start(psi);
 
                 MessageBox.Show("PelsaLia has been uninstalled.",
                     "Uninstall Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                // The cmd process is started only once the box is dismissed and is not waited
+                // for, so this process can exit and release Uninstall.exe before rmdir runs.
+                Process.Start(psi);
             } catch (Exception ex) {
                 MessageBox.Show("Error during uninstall:\n" + ex.Message,
                     "Uninstall PelsaLia", MessageBoxButtons.OK, MessageBoxIcon.Error);

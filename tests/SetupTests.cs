@@ -76,8 +76,15 @@ public class SetupTests {
     [Fact]
     public void UninstallAnsweredYesRemovesShortcutsEntryAndFolder() {
         Install(true);
+        bool uninstallerKeptWhileBoxOpen = false;
 
-        Assert.Equal(new[] { "Uninstall PelsaLia", "Uninstall Complete" }, Answering(DialogResult.Yes, Uninstall));
+        // The completion box is answered only after three seconds, while the uninstaller still runs.
+        Assert.Equal(new[] { "Uninstall PelsaLia", "Uninstall Complete" }, Answering(DialogResult.Yes, Uninstall, caption => {
+            if (caption != "Uninstall Complete") return;
+            Thread.Sleep(3000);
+            uninstallerKeptWhileBoxOpen = File.Exists(Path.Combine(InstallDir, "Uninstall.exe"));
+        }));
+        Assert.True(uninstallerKeptWhileBoxOpen);
         Assert.False(File.Exists(DesktopLink));
         Assert.False(Directory.Exists(StartMenu));
         Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallRegKey));
@@ -112,8 +119,9 @@ public class SetupTests {
     }
 
     // Answers each message box that run shows with answer, and returns the boxes' captions. A
-    // window still open once a box is answered and gone (a failed install) is closed.
-    private static List<string> Answering(DialogResult answer, Action run) {
+    // window still open once a box is answered and gone (a failed install) is closed. Before each
+    // answer, beforeAnswer (if any) is given the box's caption.
+    private static List<string> Answering(DialogResult answer, Action run, Action<string> beforeAnswer = null) {
         var captions = new List<string>();
         using (var timer = new Timer { Interval = 100 }) {
             timer.Tick += (s, e) => {
@@ -121,6 +129,7 @@ public class SetupTests {
                 if (captions.Count > 0 && !open.Any(f => f.Modal)) open.ForEach(f => f.Close());
                 foreach (Form box in open.Where(f => f.Modal)) {
                     captions.Add(box.Text);
+                    beforeAnswer?.Invoke(box.Text);
                     box.DialogResult = answer;
                 }
             };
