@@ -280,7 +280,7 @@ namespace ElnoDor {
             }
 
             // 2. Copy the uninstaller
-            string myExe = Path.Combine(installDir, "PelsaLia.exe");
+            string appExe = Path.Combine(installDir, "PelsaLia.exe");
             string uninstallExe = Path.Combine(installDir, "Uninstall.exe");
             string icon = Path.Combine(installDir, "pelsalia.ico");
 
@@ -295,7 +295,7 @@ namespace ElnoDor {
             // 3. Create Desktop Shortcut
             if (createDesktop) {
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                CreateShortcut(Path.Combine(desktop, "PelsaLia.lnk"), myExe, installDir, icon);
+                CreateShortcut(Path.Combine(desktop, "PelsaLia.lnk"), appExe, installDir, icon);
             }
 
             // 4. Create Start Menu Shortcut
@@ -304,7 +304,7 @@ namespace ElnoDor {
                     Environment.GetFolderPath(Environment.SpecialFolder.Programs),
                     "PelsaLia");
                 Directory.CreateDirectory(startMenu);
-                CreateShortcut(Path.Combine(startMenu, "PelsaLia.lnk"), myExe, installDir, icon);
+                CreateShortcut(Path.Combine(startMenu, "PelsaLia.lnk"), appExe, installDir, icon);
                 CreateShortcut(Path.Combine(startMenu, "Uninstall PelsaLia.lnk"), uninstallExe, installDir, icon, "/uninstall");
             }
 
@@ -314,7 +314,7 @@ namespace ElnoDor {
                 key.SetValue("DisplayVersion", AppVersion);
                 key.SetValue("Publisher", "PelsaLia");
                 key.SetValue("InstallLocation", installDir);
-                key.SetValue("DisplayIcon", myExe);
+                key.SetValue("DisplayIcon", appExe);
                 // The path is quoted because it lives under the user profile and may contain
                 // spaces. The "/uninstall" switch is what Main looks for in args[0].
                 key.SetValue("UninstallString", String.Format("\"{0}\" /uninstall", uninstallExe));
@@ -370,11 +370,11 @@ namespace ElnoDor {
                     "PelsaLia.lnk");
                 if (File.Exists(desktopLink)) File.Delete(desktopLink);
 
-                string startLink = Path.Combine(
+                string startMenu = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.Programs), "PelsaLia");
                 // Removing the whole Start menu folder also removes the "Uninstall PelsaLia"
                 // shortcut created next to the app shortcut.
-                if (Directory.Exists(startLink)) Directory.Delete(startLink, true);
+                if (Directory.Exists(startMenu)) Directory.Delete(startMenu, true);
 
                 // Remove registry key
                 Registry.CurrentUser.DeleteSubKeyTree(UninstallRegKey, false);
