@@ -310,9 +310,9 @@ namespace ElnoDor {
 
             // 5. Register in Control Panel
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UninstallRegKey)) {
-                key.SetValue("DisplayName", "PelsaLia");
+                key.SetValue("DisplayName", AppName);
                 key.SetValue("DisplayVersion", AppVersion);
-                key.SetValue("Publisher", "PelsaLia");
+                key.SetValue("Publisher", Publisher);
                 key.SetValue("InstallLocation", installDir);
                 key.SetValue("DisplayIcon", appExe);
                 // The path is quoted because it lives under the user profile and may contain
@@ -361,7 +361,7 @@ namespace ElnoDor {
 
             string installDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Programs", "PelsaLia");
+                "Programs", AppName);
 
             try {
                 // Remove shortcuts
